@@ -528,7 +528,7 @@ namespace Slingshot.HighAvailabilityMessaging.RabbitMQAPIClient
         /// <param name="queue"></param>
         public void DeleteQueue(string vhost, string queue)
         {
-            FunctionLogger.Log(LOG, "RabbitMQHTTPManagementClient.GetQueues", vhost, queue);
+            FunctionLogger.Log(LOG, "RabbitMQHTTPManagementClient.DeleteQueue", vhost, queue);
             string url = String.Format("{0}/api/queues/{1}/{2}", ManagementURL, vhost, queue);
             DELETERequest(url);
         }
