@@ -99,8 +99,9 @@ namespace RabbitMQAPIClient.Tests
         [Fact]
         public void QueuesExistAndAreDeletedAndAMissingOneReturnsNormally()
         {
-            Assert.Equal(new[] { "orders", "audit" }, client.GetQueues()["/"]);
-            Assert.Equal(new[] { "sensor1.commands", "sensor2.commands" }, client.GetQueues()["devices"]);
+            var queues = client.GetQueues();
+            Assert.Equal(new[] { "orders", "audit" }, queues["/"]);
+            Assert.Equal(new[] { "sensor1.commands", "sensor2.commands" }, queues["devices"]);
             Assert.True(client.QueueExists("%2F", "orders"));
             client.DeleteQueue("%2F", "orders");
             client.DeleteQueue("%2F", "orders");
