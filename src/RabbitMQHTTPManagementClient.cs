@@ -62,8 +62,9 @@ namespace Slingshot.HighAvailabilityMessaging.RabbitMQAPIClient
 
         /// <summary>
         /// Sends the JSON body with PUT. A WebException, which HttpWebRequest also raises for HTTP
-        /// error statuses, is logged and not rethrown, so callers such as CreateUser and
-        /// SetPermissions return normally. Any other exception is logged and rethrown.
+        /// error statuses, is logged and rethrown, so callers such as CreateUser and
+        /// SetPermissions do not return as if the change was applied. Any other exception is
+        /// logged and rethrown.
         /// </summary>
         public void PUTRequest(string url, string json)
         {
@@ -98,6 +99,7 @@ namespace Slingshot.HighAvailabilityMessaging.RabbitMQAPIClient
             catch (WebException ex)
             {
                 LOG.ErrorFormat("WebException raised while making PUT request: [Url: {0}, Status: {1}]", url, ex.Status);
+                throw;
             }
             catch (Exception ex)
             {

@@ -57,7 +57,7 @@ namespace RabbitMQAPIClient.Tests
             Assert.Empty(intruder.GetQueues());
             Assert.Empty(intruder.GetExchanges());
             Assert.Empty(intruder.GetExchangeSourceBindings("%2F", "orders", "queue"));
-            intruder.CreateUser("mallory", "secret", true);
+            Assert.Throws<WebException>(() => intruder.CreateUser("mallory", "secret", true));
             Assert.DoesNotContain("mallory", client.GetListOfUsers());
         }
 
