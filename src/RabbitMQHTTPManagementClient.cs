@@ -161,7 +161,7 @@ namespace Slingshot.HighAvailabilityMessaging.RabbitMQAPIClient
         /// <summary>
         /// The request is created outside the try block, so an exception from WebRequest.Create,
         /// such as a malformed URL, reaches the caller without being logged. A WebException from
-        /// the DELETE itself is logged and not rethrown.
+        /// the DELETE itself is logged and rethrown, except a 404: the resource is already gone.
         /// </summary>
         public void DELETERequest(string url)
         {
@@ -177,6 +177,7 @@ namespace Slingshot.HighAvailabilityMessaging.RabbitMQAPIClient
             catch (WebException ex)
             {
                 LOG.ErrorFormat("WebException raised while making DELETE request: [Url: {0}, Status: {1}]", url, ex.Status);
+                if ((ex.Response as HttpWebResponse)?.StatusCode != HttpStatusCode.NotFound) throw;
             }
             catch (Exception ex)
             {
