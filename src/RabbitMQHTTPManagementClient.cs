@@ -84,9 +84,10 @@ namespace Slingshot.HighAvailabilityMessaging.RabbitMQAPIClient
                 // is written with that declared length.
                 webRequest.ContentLength = payloadBytes.Length;
 
-                Stream stream = webRequest.GetRequestStream();
-                stream.Write(payloadBytes, 0, payloadBytes.Length);
-                stream.Close();
+                using (Stream stream = webRequest.GetRequestStream())
+                {
+                    stream.Write(payloadBytes, 0, payloadBytes.Length);
+                }
 
                 // The response body is not read. Disposing the response only releases the
                 // connection, and reaching this line means the server answered with a success
