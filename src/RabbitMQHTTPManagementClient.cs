@@ -140,8 +140,7 @@ namespace Slingshot.HighAvailabilityMessaging.RabbitMQAPIClient
                 if (ex.Status == WebExceptionStatus.ProtocolError &&
                     ex.Response is HttpWebResponse)
                 {
-                    var httpStatusCode = (int)((HttpWebResponse)ex.Response).StatusCode;
-                    if (httpStatusCode == 404)
+                    if (((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.NotFound)
                     {
                         // Expected error, the resource does not exist
                         return null;
